@@ -481,7 +481,7 @@ namespace Evvebex.LWeb.LWeb802 {
 							h[key] = val;
 							break;
 					}
-				} else if (arg.StartsWith(RK_SETTINGS)) {
+				} else if (arg.StartsWith(RK_SETTINGS, StringComparison.OrdinalIgnoreCase)) {
 					j = int.Parse(arg.Substring(RK_SETTINGS.Length));
 					stored = new LWebProjectSettings(j, null);
 				} else if (File.Exists(arg)) {
@@ -633,7 +633,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			List<string> list = new List<string>();
 			RegistryKey rootKey = LWebSettings.getRootKey(false);
 			foreach (string rkName in rootKey.GetSubKeyNames()) {
-				if (rkName.StartsWith(RK_SETTINGS)) {
+				if (rkName.StartsWith(RK_SETTINGS, StringComparison.OrdinalIgnoreCase)) {
 					RegistryKey gk = rootKey.OpenSubKey(rkName);
 					if (filterEntry.Invoke(gk)) {
 						list.Add(rkName);
@@ -1000,7 +1000,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			int i = -1;
 			RegistryKey rootKey = getRootKey(false);
 			foreach (string rkName in rootKey.GetSubKeyNames()) {
-				if (rkName.StartsWith(RK_SETTINGS)) {
+				if (rkName.StartsWith(RK_SETTINGS, StringComparison.OrdinalIgnoreCase)) {
 					RegistryKey gk = rootKey.OpenSubKey(rkName);
 					if (matchesRegGroup(gk)) {
 						i = int.Parse(rkName.Substring(RK_SETTINGS.Length));
@@ -1027,7 +1027,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			string list = "";
 			RegistryKey rootKey = getRootKey(false);
 			foreach (string rkName in rootKey.GetSubKeyNames()) {
-				if (rkName.StartsWith(RK_SETTINGS)) {
+				if (rkName.StartsWith(RK_SETTINGS, StringComparison.OrdinalIgnoreCase)) {
 					RegistryKey gk = rootKey.OpenSubKey(rkName);
 					list += "," + rkName.Substring(RK_SETTINGS.Length);
 				}

@@ -1,6 +1,7 @@
 using CefSharp;
 using CefSharp.Wpf;
 using Evvebex.LWeb.LWeb802.Properties;
+using Evvebex.LWeb.Shared.Appl;
 using System;
 using System.Collections;
 using System.ComponentModel;

@@ -388,8 +388,11 @@ namespace Evvebex.LWeb.LWeb802
                 if (ps.https)
                     uriBldr.Scheme = "lwebs";
                 var auth = ps.getAuth();
-                uriBldr.UserName = auth[0];
-                uriBldr.Password = auth[1];
+                if (auth != null)
+                {
+                    uriBldr.UserName = auth[0];
+                    uriBldr.Password = auth[1];
+                }
                 uri = uriBldr.Uri;
             }
             lwebView.ExtPageURL = uri;
