@@ -73,10 +73,8 @@ namespace Evvebex.LWeb.LWeb803
                     }
                 }
                 // extract LWeb log file parameter, always in the form -l x
-                if (argsloc[0].StartsWith("-l", StringComparison.InvariantCultureIgnoreCase))
+                if (argsloc.Length > 1 && argsloc[0].StartsWith("-l", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    // Assumes a value follows the -l switch; "-l" alone would index past the end
-                    // of the array.
                     LWebWindow.logFile = argsloc[1];
                     argsloc = argsloc.Skip(2).Take(argsloc.Length - 2).ToArray();
                 }
@@ -162,6 +160,12 @@ namespace Evvebex.LWeb.LWeb803
                 }
             }
             return filename;
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            LWebView.shutdown();
+            base.OnExit(e);
         }
 
         protected override void OnSessionEnding(
