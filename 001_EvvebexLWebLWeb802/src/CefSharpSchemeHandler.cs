@@ -30,8 +30,8 @@ namespace Evvebex.LWeb.LWeb802
                     string ext = Path.GetExtension(file);
                     mimeType = ResourceHandler.GetMimeType(ext);
                     callback.Continue();
+                    return true;
                 }
-                return true;
             }
             catch (Exception)
             {
@@ -67,7 +67,13 @@ namespace Evvebex.LWeb.LWeb802
 
             var buffer = new byte[dataOut.Length];
             bytesRead = stream.Read(buffer, 0, buffer.Length);
-            dataOut.Write(buffer, 0, buffer.Length);
+            dataOut.Write(buffer, 0, bytesRead);
+            if (stream.Position == stream.Length)
+            {
+                // all sent: release the file
+                stream.Close();
+                stream = null;
+            }
             return bytesRead > 0;
         }
 
@@ -83,7 +89,8 @@ namespace Evvebex.LWeb.LWeb802
 
         void IResourceHandler.Cancel()
         {
-
+            if (stream != null)
+                stream.Close();
         }
     }
 }

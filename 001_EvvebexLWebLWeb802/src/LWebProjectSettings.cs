@@ -261,7 +261,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			if (other == null) {
 				return false;
 			}
-			if (settingsIdx >= 0 && other.settingsIdx > 0 && settingsIdx != other.settingsIdx) {
+			if (settingsIdx >= 0 && other.settingsIdx >= 0 && settingsIdx != other.settingsIdx) {
 				return false;
 			}
 			bool isEqual = (location == other.location && locationType == other.locationType);
@@ -389,6 +389,11 @@ namespace Evvebex.LWeb.LWeb802 {
 				string auth = AuthData;
 				if (!string.IsNullOrEmpty(auth)) {
 					int i = auth.IndexOf(':');
+					if (i < 0) {
+						// user name only
+						auth += ":";
+						i = auth.Length - 1;
+					}
 					result = new string[] {
 						auth.Substring(0, i),
 						auth.Substring(i+1),
@@ -469,6 +474,10 @@ namespace Evvebex.LWeb.LWeb802 {
 					switch (key) {
 						case RK_HTTPS:
 						case RK_MUTE_SOUND:
+						case RK_AUTOSTART:
+						case RK_LOCK_SETTINGS:
+						case RK_DP_CONTEXT_MENU:
+						case RK_LOCK_POSITION:
 						case "prjVersionCheck":
 						case "savePwd":
 							h[key] = Regex.IsMatch(val, "^(1|yes|true)$", RegexOptions.IgnoreCase);
@@ -532,7 +541,7 @@ namespace Evvebex.LWeb.LWeb802 {
 
 			string b64 = getSettingsString(gk, RK_AUTH);
 			if (!string.IsNullOrEmpty(b64)) {
-				authData = decode64(b64);
+				authData = decrypt64(b64);
 				saveAuth = true;
 			}
 
@@ -572,7 +581,7 @@ namespace Evvebex.LWeb.LWeb802 {
 
 			string b64 = null;
 			if (saveAuth && !string.IsNullOrEmpty(authData)) {
-				b64 = encode64(authData);
+				b64 = encrypt64(authData);
 			}
 			setSettingsString(gk, RK_AUTH, b64);
 
@@ -585,7 +594,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			setSettingsBool(gk, RK_MUTE_SOUND, MuteSound);
 			// always remember last opened
 			setSettingsString(gk, RK_TIMESTAMP, unixTS().ToString());
-			setSettingsBool(gk, "prjVersionCheck", false);
+			setSettingsBool(gk, RK_NO_PRJ_CHECK, !prjVersionCheck);
 		}
 
 		public void markSuspended() {
@@ -707,7 +716,8 @@ namespace Evvebex.LWeb.LWeb802 {
 					// LWeb-900family version
 					if (!string.IsNullOrEmpty(prj_url)) {
 						query += "\n" + "url=" + prj_url;
-						query += "\n" + "lweb900prj=" + prj_url.Substring(0, prj_url.IndexOf('/'));
+						int slash = prj_url.IndexOf('/');
+						query += "\n" + "lweb900prj=" + (slash < 0 ? prj_url : prj_url.Substring(0, slash));
 					}
 					if (!string.IsNullOrEmpty(deviceURI)) {
 						query += "\n" + "deviceURI=" + deviceURI;
@@ -807,7 +817,7 @@ namespace Evvebex.LWeb.LWeb802 {
 				return runTS > 0 && (unixTS() - runTS) < RUNNING_TIMEOUT_SECS;
 			}
 			set {
-				runTS = unixTS();
+				runTS = value ? unixTS() : 0;
 				string vs = value ? runTS.ToString() : null;
 				if (SettingsIdx >= 0) {
 					setSettingsString(RK_RUN_TS, vs);

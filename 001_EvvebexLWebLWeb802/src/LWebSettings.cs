@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Windows;
 using System.Security.Principal;
+using System.Security.Cryptography;
 using System.Globalization;
 using System.Threading;
 using Microsoft.Win32;
@@ -84,6 +85,24 @@ namespace Evvebex.LWeb.LWeb802
 			var plainTextBytes = Convert.FromBase64String (encodedData);
 			return System.Text.Encoding.UTF8.GetString (plainTextBytes);
 		}
+
+		// credentials: encrypted for the current user (DPAPI), then base64-encoded
+		protected static string encrypt64 (string plainText)
+		{
+			var data = ProtectedData.Protect (Encoding.UTF8.GetBytes (plainText), null, DataProtectionScope.CurrentUser);
+			return Convert.ToBase64String (data);
+		}
+
+		protected static string decrypt64 (string encodedData)
+		{
+			try {
+				var data = ProtectedData.Unprotect (Convert.FromBase64String (encodedData), null, DataProtectionScope.CurrentUser);
+				return Encoding.UTF8.GetString (data);
+			} catch (CryptographicException) {
+				// stored before encryption: base64 only
+				return decode64 (encodedData);
+			}
+		}
 			
 		public static void setDeviceSettings (string urlStr, string user=null, string pass=null) 
 		{
@@ -145,9 +164,8 @@ namespace Evvebex.LWeb.LWeb802
 		//
 
 		// Get a registry key for storing authentication-data of devices
-		// timestamp/username/password entries are stored as base64-encoded strings.
-		// Each device has a registry value where the encoded URL is the name,
-		// and the value holds the encoded authentication data.
+		// Each device has a registry value where the base64-encoded URL is the name,
+		// and the value holds the encrypted timestamp/username/password entries.
 		//
 		static RegistryKey getDevicesRK (bool writeable = false)
 		{
@@ -162,7 +180,7 @@ namespace Evvebex.LWeb.LWeb802
 
 			if (authData != null) {
 				// add new authentication data for this key
-				var data_b64 = encode64 (authData);
+				var data_b64 = encrypt64 (authData);
 				setSettingsString (key, url_b64, data_b64);
 			} else {
 				// passing a null username and password will cause
@@ -177,7 +195,7 @@ namespace Evvebex.LWeb.LWeb802
 			RegistryKey key = getDevicesRK ();
 			string auth = getSettingsString (key, url_b64);
 			if (!String.IsNullOrEmpty (auth))
-				auth = decode64 (auth);
+				auth = decrypt64 (auth);
 			if (auth == null)
 				return null;
 			return auth.Split ('\t');	// 3 items: timestamp, user, password
@@ -326,8 +344,8 @@ namespace Evvebex.LWeb.LWeb802
 			RegistryKey gk = null;
 			try
 			{
-				gk = getRootKey (writable);
-				gk = getOrCreateKey (gk, groupName, writable);
+				using (var rk = getRootKey (writable))
+					gk = getOrCreateKey (rk, groupName, writable);
 
 			}
 			catch (Exception)
@@ -389,8 +407,9 @@ namespace Evvebex.LWeb.LWeb802
 						registryUpgradeStep (i);
 					setSettingsInt (rk, RK_REG_VERSION, registryVersion);
 				}
+				mutex.ReleaseMutex ();
 			}
-			mutex.ReleaseMutex ();
+			mutex.Close ();
 		}
 
 		private static void registryUpgradeStep(int v)

@@ -112,6 +112,8 @@ namespace Evvebex.LWeb.LWeb802
             grid.Children.Remove(webView);
             pres.Dispose();
             if (!webView.IsDisposed) { webView.Dispose(); }
+            // the new browser reports again when it is initialized
+            IsBrowserInitialized = false;
             addBrowserControl();
         }
 
@@ -154,6 +156,7 @@ namespace Evvebex.LWeb.LWeb802
             // run it before the browser is disposed.
             execLWebCmd(CMD_LWeb_OpcStop);
             System.Threading.Thread.Sleep(200);
+            pres.Dispose();
             try
             {
                 webView.WebBrowser.Dispose();
@@ -709,6 +712,7 @@ namespace Evvebex.LWeb.LWeb802
 
                 case TrendCtrlCmd.GoDate:
                     DateTime dt = (DateTime)param;
+                    if (dt.Kind == DateTimeKind.Local) { dt = dt.ToUniversalTime(); }
                     // Milliseconds since the Unix epoch; 1970-01-02 00:00 UTC gives
                     // "godate.86400000".
                     pMsg = "godate." + dt.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;

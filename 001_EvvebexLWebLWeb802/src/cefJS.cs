@@ -63,8 +63,9 @@ namespace Evvebex.LWeb.LWeb802
             {
                 keepRunning = new System.Timers.Timer(3000);
                 keepRunning.Elapsed += OnKeepRunning;
-                keepRunning.Enabled = true;
             }
+            // again after it stopped itself while no project was set
+            keepRunning.Enabled = true;
             return ps.ProjectID;
         }
 
@@ -88,7 +89,8 @@ namespace Evvebex.LWeb.LWeb802
                     emsg = "Project currently running.";
                 else
                 {
-                    lwebView.ProjectSettings = null;
+                    if (ps == lwebView.ProjectSettings)
+                        lwebView.ProjectSettings = null;
                     ps.del();
                 }
             }
@@ -246,7 +248,9 @@ namespace Evvebex.LWeb.LWeb802
             prjXml.Close();
             File.SetCreationTime(prjXmlName, dt);
             File.SetLastWriteTime(prjXmlName, dt);
-            File.Delete(fname);
+            // only a cached copy goes, never the user's own project file
+            if (Path.GetFullPath(fname).StartsWith(Presenter.getPrjCacheDir(), StringComparison.OrdinalIgnoreCase))
+                File.Delete(fname);
             return prjXmlName;
         }
 
@@ -255,10 +259,12 @@ namespace Evvebex.LWeb.LWeb802
         {
             string fname = Path.Combine(toDir, section + ".xml");
             var dataOut = new StreamWriter(fname);
-            dataOut.Write(s0);
             string sEnd = "</" + section + ">";
-            while ((s0 = dataIn.ReadLine()) != null)
+            // the first line may hold the end tag too, e.g. an empty section
+            bool first = true;
+            while (first || (s0 = dataIn.ReadLine()) != null)
             {
+                first = false;
                 int pos = s0.IndexOf(sEnd);
                 if (pos >= 0)
                 {
@@ -487,7 +493,8 @@ namespace Evvebex.LWeb.LWeb802
             Win32API.LASTINPUTINFO LastInput = new Win32API.LASTINPUTINFO();
             LastInput.cbSize = (UInt32)System.Runtime.InteropServices.Marshal.SizeOf(LastInput);
             Win32API.GetLastInputInfo(ref LastInput);
-            Int32 ticks = Environment.TickCount;
+            // unsigned, as dwTime: both wrap after 49.7 days
+            UInt32 ticks = (UInt32)Environment.TickCount;
             return ticks - LastInput.dwTime;
         }
 
@@ -631,7 +638,7 @@ namespace Evvebex.LWeb.LWeb802
         private static string gunzipFile(string fName, string toFile=null)
         {
             FileStream inFile = File.OpenRead(fName);
-            FileStream outFile = File.OpenWrite(toFile);
+            using (FileStream outFile = File.OpenWrite(toFile))
             using (GZipStream compressionStream = new GZipStream(inFile, CompressionMode.Decompress))
             {
                 byte[] buffer = new byte[4096];
@@ -644,7 +651,6 @@ namespace Evvebex.LWeb.LWeb802
                 } while (count > 0);
             }
             inFile.Close();
-            outFile.Close();
             return toFile;
         }
 

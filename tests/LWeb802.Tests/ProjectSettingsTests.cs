@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Evvebex.LWeb.LWeb802;
 using Microsoft.Win32;
 using Xunit;
@@ -11,7 +12,7 @@ namespace LWeb802.Tests
     {
         static readonly string[] args = {
             "project=Plant", "address=plc.test", "port=8080", "https=1",
-            "username=op", "password=secret", "savePwd=1", "connection=Boiler room" };
+            "username=op", "password=secret", "savePwd=1", "connection=Boiler room", "lockPos=1", "dpContextMenu=true" };
 
         [Fact]
         public void commandLineProjectIsSavedAndLoadedBack()
@@ -27,6 +28,16 @@ namespace LWeb802.Tests
             Assert.Equal("Plant", loaded.project);
             Assert.Equal("Boiler room", loaded.Title);
             Assert.Equal(new[] { "op", "secret", "True" }, loaded.getAuth());
+            Assert.True(loaded.LockPosition);
+            Assert.True(loaded.DpContextMenu);
+
+            // the password is stored encrypted; one stored base64-encoded only still loads
+            using (var k = Registry.CurrentUser.OpenSubKey(ps.ProjectID, true))
+            {
+                Assert.DoesNotContain("secret", Encoding.UTF8.GetString(Convert.FromBase64String((string)k.GetValue("auth"))));
+                k.SetValue("auth", Convert.ToBase64String(Encoding.UTF8.GetBytes("op:old")));
+            }
+            Assert.Equal(new[] { "op", "old", "True" }, new LWebProjectSettings(ps.SettingsIdx).getAuth());
 
             // the same arguments find the stored entry again
             Assert.Equal(ps.SettingsIdx, LWebProjectSettings.parse(args).SettingsIdx);
@@ -62,8 +73,10 @@ namespace LWeb802.Tests
             Assert.Equal("host:8443 - a/GraphicalView/3", ps.Title);
             Assert.Equal(new[] { "user", "pw", "True" }, ps.getAuth());
 
-            // no port: the https default
-            Assert.Equal(443, new LWebProjectSettings(new Uri("lwebs://host/PRJ/MF/a/RAWID/1")).port);
+            // no port: the https default; a user name alone
+            ps = new LWebProjectSettings(new Uri("lwebs://op@host/PRJ/MF/a/RAWID/1"));
+            Assert.Equal(443, ps.port);
+            Assert.Equal(new[] { "op", "", "True" }, ps.getAuth());
         }
 
         [Fact]

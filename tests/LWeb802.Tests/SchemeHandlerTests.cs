@@ -55,11 +55,12 @@ namespace LWeb802.Tests
                 int read;
                 Assert.True(h.ReadResponse(data, out read, cb));
                 Assert.Equal(page, data.ToArray().Take(read));
+                Assert.Equal(read, data.Position);
 
                 // an absolute path leaves www
                 h = new CefSharpSchemeHandlerFactory().Create(null, null, "lwebapp", null);
                 cb = new Callback();
-                h.ProcessRequest(new Request { Url = "lwebapp://app/" + outside }, cb);
+                Assert.False(h.ProcessRequest(new Request { Url = "lwebapp://app/" + outside }, cb));
                 Assert.False(cb.continued);
                 Assert.False(h.ReadResponse(new MemoryStream(new byte[256]), out read, cb));
                 Assert.Equal(0, read);

@@ -1,5 +1,9 @@
+using System;
 using System.Collections;
+using System.Linq;
+using System.Text;
 using Evvebex.LWeb.LWeb802;
+using Microsoft.Win32;
 using Xunit;
 
 namespace LWeb802.Tests
@@ -15,6 +19,23 @@ namespace LWeb802.Tests
 
             LWebSettings.setDeviceSettings("dev.test", null, null);
             Assert.Null(LWebSettings.getDeviceSettings("http://dev.test:80"));
+        }
+
+        [Fact]
+        public void storedDeviceCredentialsAreEncrypted()
+        {
+            dropKey("devices");
+            LWebSettings.savePerm = true;
+            try
+            {
+                LWebSettings.setDeviceSettings("dev.test", "op", "pw");
+                using (var k = Registry.CurrentUser.OpenSubKey("devices"))
+                    Assert.DoesNotContain("\top\tpw", Encoding.UTF8.GetString(Convert.FromBase64String((string)k.GetValue(k.GetValueNames().Single()))));
+            }
+            finally
+            {
+                LWebSettings.savePerm = false;
+            }
         }
 
         [Fact]
