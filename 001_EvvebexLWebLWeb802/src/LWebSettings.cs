@@ -344,8 +344,10 @@ namespace Evvebex.LWeb.LWeb802
 			RegistryKey gk = null;
 			try
 			{
-				using (var rk = getRootKey (writable))
-					gk = getOrCreateKey (rk, groupName, writable);
+				var rk = getRootKey (writable);
+				gk = rk;
+				gk = getOrCreateKey (rk, groupName, writable);
+				rk.Close ();
 
 			}
 			catch (Exception)

@@ -28,6 +28,7 @@ namespace LWeb802.Tests
             LWebSettings.savePerm = true;
             try
             {
+                Assert.Null(LWebSettings.getDeviceSettings("other.test"));
                 LWebSettings.setDeviceSettings("dev.test", "op", "pw");
                 using (var k = Registry.CurrentUser.OpenSubKey("devices"))
                     Assert.DoesNotContain("\top\tpw", Encoding.UTF8.GetString(Convert.FromBase64String((string)k.GetValue(k.GetValueNames().Single()))));
