@@ -456,9 +456,7 @@ namespace Evvebex.LWeb.LWeb802 {
 		// parse query string into hash
 		private const long RUNNING_TIMEOUT_SECS = 10;
 		public static LWebProjectSettings parse(string queryString) {
-			string[] pairs = queryString.Split('&');
-
-			return parse(pairs);
+			return parse(queryString.Split('&'));
 		}
 
 		public static LWebProjectSettings parse(string[] args) {
@@ -644,7 +642,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			foreach (string rkName in rootKey.GetSubKeyNames()) {
 				if (rkName.StartsWith(RK_SETTINGS, StringComparison.OrdinalIgnoreCase)) {
 					RegistryKey gk = rootKey.OpenSubKey(rkName);
-					if (filterEntry.Invoke(gk)) {
+					if (filterEntry(gk)) {
 						list.Add(rkName);
 					}
 				}
@@ -674,8 +672,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			if (settingsIdx < 0) {
 				save();
 			}
-			string args = ProjectID;
-			return args;
+			return ProjectID;
 		}
 
 		internal string toQueryArg() {
@@ -780,8 +777,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			if (SettingsIdx < 0) {
 				return false;
 			}
-			bool result = getSettingsBool(RK_AUTOSTART);
-			return result;
+			return getSettingsBool(RK_AUTOSTART);
 		}
 
 		private void setAutoStart(bool aStart = false) {
@@ -841,8 +837,7 @@ namespace Evvebex.LWeb.LWeb802 {
 			if (SettingsIdx < 0) {
 				return false;
 			}
-			bool result = getSettingsBool(RK_DESIGN_VIEW);
-			return result;
+			return getSettingsBool(RK_DESIGN_VIEW);
 		}
 
 		private void setDesignView(bool dView) {
@@ -876,8 +871,7 @@ namespace Evvebex.LWeb.LWeb802 {
 				return false;
 			}
 
-			bool result = getSettingsBool(RK_KIOSK_MODE);
-			return result;
+			return getSettingsBool(RK_KIOSK_MODE);
 		}
 
 		private void setKioskMode(bool kMode) {
@@ -947,8 +941,7 @@ namespace Evvebex.LWeb.LWeb802 {
 				str = str.Replace(ds, ".");
 			}
 
-			double result = double.Parse(str, CultureInfo.InvariantCulture);
-			return result;
+			return double.Parse(str, CultureInfo.InvariantCulture);
 		}
 
 		private static string fmtDouble(double n, string fmt = "G") {
@@ -1038,7 +1031,6 @@ namespace Evvebex.LWeb.LWeb802 {
 			RegistryKey rootKey = getRootKey(false);
 			foreach (string rkName in rootKey.GetSubKeyNames()) {
 				if (rkName.StartsWith(RK_SETTINGS, StringComparison.OrdinalIgnoreCase)) {
-					RegistryKey gk = rootKey.OpenSubKey(rkName);
 					list += "," + rkName.Substring(RK_SETTINGS.Length);
 				}
 			}

@@ -235,8 +235,7 @@ namespace Evvebex.LWeb.LWeb802
 
 		internal static string getGlobalSettings() 
 		{
-			string ret = "";
-			ret = "update_mode="+update_mode;
+			string ret = "update_mode="+update_mode;
 			ret += "\nerror_tooltips=" + error_tooltips;
 			ret += "\nlang=" + lang;
 
@@ -287,9 +286,9 @@ namespace Evvebex.LWeb.LWeb802
 
 			if (ci != null)
 			{
-				var ci2 = Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = ci;
-				System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = ci2;
-				System.Globalization.CultureInfo.DefaultThreadCurrentCulture = ci2;
+				Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = ci;
+				System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = ci;
+				System.Globalization.CultureInfo.DefaultThreadCurrentCulture = ci;
 				lang = ci.Name;
 			}
 			int numLangs = 1;

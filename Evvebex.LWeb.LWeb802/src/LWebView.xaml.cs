@@ -75,11 +75,10 @@ namespace Evvebex.LWeb.LWeb802
       
         private void addBrowserControl ()
         {
-            BrowserSettings bsi = getBrowserSettings();
             webView = new ChromiumWebBrowser
             {
                 Address = getAppUrl(),
-                BrowserSettings = bsi
+                BrowserSettings = getBrowserSettings()
             };
 
             grid.Children.Add(webView);
@@ -119,7 +118,7 @@ namespace Evvebex.LWeb.LWeb802
 
         private static BrowserSettings getBrowserSettings()
         {
-            var bsi = new BrowserSettings()
+            return new BrowserSettings()
             {
                 ApplicationCache = CefState.Enabled,
                 DefaultEncoding = "UTF-8",
@@ -127,7 +126,6 @@ namespace Evvebex.LWeb.LWeb802
                 UniversalAccessFromFileUrls = CefState.Enabled,
                 WebSecurity = CefState.Enabled,
             };
-            return bsi;
         }
 
         public static void shutdown()
@@ -550,7 +548,6 @@ namespace Evvebex.LWeb.LWeb802
             numOK = 0;
             foreach (DictionaryEntry d in prjDevices)
             {
-                String url = (String)d.Key;
                 var dev = (LWebOpcDevice)d.Value;
                 if (dev.status == 0)
                 {
@@ -793,7 +790,7 @@ namespace Evvebex.LWeb.LWeb802
             // "autoscale.y.3".
             int autoMode = minAuto ? 1 : 0;
             if (maxAuto) { autoMode += 2; }
-            trendCtrlExec(TrendCtrlCmd.AutoScaleY, string.IsNullOrEmpty(axis) ? "y" : axis, (int) autoMode);
+            trendCtrlExec(TrendCtrlCmd.AutoScaleY, string.IsNullOrEmpty(axis) ? "y" : axis, autoMode);
         }
         public void trendCtrlShowDP(uint dpId, bool show)
         {

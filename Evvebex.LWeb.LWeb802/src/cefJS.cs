@@ -177,7 +177,6 @@ namespace Evvebex.LWeb.LWeb802
         // cache project XML
         public bool tryCacheProject(String pId, String lastMod, String data, bool append = false)
         {
-            bool rv = true;
             String cfPath = cacheFileName(pId);
             StreamWriter fStream = new StreamWriter(cfPath, append);
             fStream.Write(data);
@@ -188,7 +187,7 @@ namespace Evvebex.LWeb.LWeb802
                 File.SetCreationTime(cfPath, fdt);
                 File.SetLastWriteTime(cfPath, fdt);
             }
-            return rv;
+            return true;
         }
 
         public string getCachedProject(String pId, string part=null)
@@ -376,9 +375,7 @@ namespace Evvebex.LWeb.LWeb802
 
         public void onShowLVisPage(string page)
         {
-            string pnt = page.Substring(1);
-            UInt32 lvPageID = Convert.ToUInt32(pnt, 16);
-            lwebView.LVisPage = lvPageID;
+            lwebView.LVisPage = Convert.ToUInt32(page.Substring(1), 16);
         }
 
         public void showPageExt(string url)
@@ -405,9 +402,7 @@ namespace Evvebex.LWeb.LWeb802
         }
         private static bool checkLocalHost(string host)
         {
-            bool rv = false;
-            rv = host.Equals("localhost", StringComparison.InvariantCultureIgnoreCase) || host.Equals("127.0.0.1");
-            return rv;
+            return host.Equals("localhost", StringComparison.InvariantCultureIgnoreCase) || host.Equals("127.0.0.1");
         }
 
         public void showDlg(string dlgPage, Int32 w = 0, Int32 h = 0)
@@ -468,8 +463,7 @@ namespace Evvebex.LWeb.LWeb802
 
         public void showDPinfo(int dpId, string opcPath, string devUrl)
         {
-            uint dpID = (uint)dpId;
-            lwebView.InfoDpId = dpID;
+            lwebView.InfoDpId = (uint)dpId;
             lwebView.InfoDpOpc = opcPath + "\t" + devUrl;
         }
 
@@ -531,8 +525,7 @@ namespace Evvebex.LWeb.LWeb802
                     FileInfo fi = new FileInfo(fPath);
                     if (fi.Length > 50000000)
                     {
-                        var cxtracted = Path.Combine(Presenter.getPrjCacheDir(), cacheKey);
-                        fPath = trySplitProjectXml(fPath, cxtracted);
+                        fPath = trySplitProjectXml(fPath, Path.Combine(Presenter.getPrjCacheDir(), cacheKey));
                     }
                 }
                 Uri uri = new Uri(fPath);
