@@ -314,8 +314,7 @@ namespace Evvebex.LWeb.LWeb802 {
 		}
 
 		private int defaultPort() {
-			int defPort = https ? LWebSettings.PORT_HTTPS : 80;
-			return defPort;
+			return https ? LWebSettings.PORT_HTTPS : LWebSettings.PORT_HTTP;
 		}
 
 		public string location {

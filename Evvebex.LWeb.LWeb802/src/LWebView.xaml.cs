@@ -518,7 +518,7 @@ namespace Evvebex.LWeb.LWeb802
             // A single device shows its own status text; with more, the running count is shown.
             if (numDevs == 1)
             {
-                numOK = (dev.status == 0 ? 1 : 0);
+                numOK = (dev.status == LWebOpcDevice.OPC_STATUS_RUNNING ? 1 : 0);
                 DevicesStatus = dev.txtStatus();
             }
             else
@@ -549,7 +549,7 @@ namespace Evvebex.LWeb.LWeb802
             foreach (DictionaryEntry d in prjDevices)
             {
                 var dev = (LWebOpcDevice)d.Value;
-                if (dev.status == 0)
+                if (dev.status == LWebOpcDevice.OPC_STATUS_RUNNING)
                 {
                     numOK++;
                 }                

@@ -638,7 +638,7 @@ namespace Evvebex.LWeb.LWeb802
                 int count = 0;
                 do
                 {
-                    count = compressionStream.Read(buffer, 0, 4096);
+                    count = compressionStream.Read(buffer, 0, buffer.Length);
                     if (count > 0)
                         outFile.Write(buffer, 0, count);
                 } while (count > 0);
