@@ -33,8 +33,7 @@ namespace Evvebex.LWeb.LWeb803
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             // Relative project paths from the command line resolve against the user profile.
             Directory.SetCurrentDirectory(profile);
-            bool startGui = processArgs();
-            if (startGui)
+            if (processArgs())
             {
                 LWebWindow window = new LWebWindow(projectSettings, null);
                 window.Show();
@@ -48,9 +47,8 @@ namespace Evvebex.LWeb.LWeb803
             string[] args = Environment.GetCommandLineArgs();
             if (args.Length > 1)
             {
-                // Skip(1) drops the executable path that GetCommandLineArgs returns first; Take is
-                // redundant but keeps the remaining count, e.g. 4 args give 3.
-                string[] argsloc = args.Skip(1).Take(args.Length - 1).ToArray();
+                // Skip(1) drops the executable path that GetCommandLineArgs returns first.
+                string[] argsloc = args.Skip(1).ToArray();
                 // A switch is honoured only when it is the sole argument; with more arguments it
                 // falls through to project parsing.
                 if (argsloc.Length == 1)
@@ -76,7 +74,7 @@ namespace Evvebex.LWeb.LWeb803
                 if (argsloc.Length > 1 && argsloc[0].StartsWith("-l", StringComparison.InvariantCultureIgnoreCase))
                 {
                     LWebWindow.logFile = argsloc[1];
-                    argsloc = argsloc.Skip(2).Take(argsloc.Length - 2).ToArray();
+                    argsloc = argsloc.Skip(2).ToArray();
                 }
 
                 projectSettings = LWebProjectSettings.parse(argsloc);
